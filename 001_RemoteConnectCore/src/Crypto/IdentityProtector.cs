@@ -4,13 +4,6 @@
  */
 namespace RemoteConnect.Core.Crypto;
 
-/// Encrypts a file that holds a long-term identity key.
-public interface ISecretProtector
-{
-    byte[] Protect(byte[] plain);
-    byte[] Unprotect(byte[] sealedData);
-}
-
 /// Returns the data unchanged.
 public sealed class PassthroughProtector : ISecretProtector
 {

@@ -13,6 +13,7 @@ using System.Text;
 using RemoteConnect.Core.Protocol;
 using Org.BouncyCastle.Crypto.Modes;
 using Org.BouncyCastle.Crypto.Parameters;
+using ChaCha20Poly1305 = Org.BouncyCastle.Crypto.Modes.ChaCha20Poly1305;
 
 namespace RemoteConnect.Core.Crypto;
 

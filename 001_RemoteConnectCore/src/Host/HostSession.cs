@@ -7,6 +7,8 @@
  * session's established state gates several outbound reports. Delayed tasks and a timer close
  * connections that stay silent, unanswered or unopened. The media source pushes video and host
  * state back through a nested sink and event handlers, which take the same lock before sending.
+ * Declares host session states, string codes reported for failed file transfers, and contracts for
+ * delivering video and receiving or sending files.
  */
 using System.Text;
 using RemoteConnect.Core.Crypto;
@@ -924,4 +926,43 @@ public sealed class HostSession
     /// Used for all session traffic once established, including the file sender's frames.
     /// </summary>
     private void SendSealed(WireFrame frame) => _connection.Send(_secure.Seal(frame));
+}
+
+public enum HostSessionState { AwaitingApproval, Streaming, Closed }
+
+public static class FileTransferError
+{
+    public const string DiskFull = "diskFull";
+    public const string NoUser = "noUser";
+    public const string TooMany = "tooMany";
+    public const string Failed = "failed";
+}
+
+public interface IVideoSink
+{
+    void Config(VideoConfigMessage config);
+    void Packet(VideoPacket packet);
+}
+
+public interface IFileStore
+{
+    bool Exists(IReadOnlyList<string> path);
+    void MakeFolder(IReadOnlyList<string> path);
+    IIncomingFile Create(IReadOnlyList<string> folder, string name, ulong size);
+}
+
+/// <summary>
+/// A file received through IFileStore.Create with a declared size. Data arrives through Write, and
+/// the transfer ends with Commit, which returns a string, or with Discard.
+/// </summary>
+public interface IIncomingFile
+{
+    void Write(ReadOnlySpan<byte> data);
+    string Commit();
+    void Discard();
+}
+
+public interface ICopiedFiles
+{
+    Task<IReadOnlyList<OutgoingFile>> CollectAsync();
 }

@@ -35,11 +35,11 @@ public sealed class ModifierTracker
     {
         (KeyModifiers.Control, WindowsKeyMap.LeftControl,
             new ScanCode(0x1D, true)),            // right-control: extended left-ctrl
-        (KeyModifiers.Alt, WindowsKeyMap.LeftAlt,
+        (KeyModifiers.Option, WindowsKeyMap.LeftAlt,
             new ScanCode(0x38, true)),            // right-alt: extended left-alt
         (KeyModifiers.Shift, WindowsKeyMap.LeftShift,
             new ScanCode(0x36, false)),           // right-shift: NON-extended (0x36, not 0x2A)
-        (KeyModifiers.Windows, WindowsKeyMap.LeftWindows, new ScanCode(0x5C, true)),
+        (KeyModifiers.Command, WindowsKeyMap.LeftWindows, new ScanCode(0x5C, true)),
     };
 
     /// <summary>

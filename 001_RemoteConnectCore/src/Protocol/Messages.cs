@@ -8,7 +8,7 @@ namespace RemoteConnect.Core.Protocol;
 
 /// <summary>
 /// Each frame type is one byte. Codes form blocks: handshake and encryption 1–6, session traffic
-/// 16–36, relay 40–55. Values in the gaps are not defined here.
+/// 16–37, relay 40–55. Values in the gaps are not defined here.
 /// </summary>
 public enum FrameType : byte
 {
@@ -17,7 +17,7 @@ public enum FrameType : byte
     Clipboard = 21, Quality = 22, Ping = 23, Pong = 24, ErrorMessage = 25, Disconnect = 26,
     SpecialAction = 27, VideoAck = 28, HostState = 29, Diagnostics = 30,
     FileStart = 31, FileData = 32, FileEnd = 33, FileStatus = 34, FileRequest = 35,
-    FileRequestResult = 36,
+    FileRequestResult = 36, FileCancel = 37,
     RelayRegister = 40, RelayConnectRequest = 41, RelayIncoming = 42, RelayJoin = 43, RelayJoined = 44,
     RelayError = 45, RelayHeartbeat = 46,
     RelayRegistered = 47, RelayHostInfo = 48, RelayPresenceQuery = 49, RelayPresence = 50,

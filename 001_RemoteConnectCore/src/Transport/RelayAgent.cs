@@ -190,7 +190,7 @@ public sealed class RelayAgent : IDisposable
         _pendingDials[relay] = 0;
 
         // Removal on close keeps failed dial-backs from piling up in the set.
-        relay.Closed += _ => _pendingDials.TryRemove(relay, out _);
+        relay.Closed += error => _pendingDials.TryRemove(relay, out _);
         relay.OnFrame = frame =>
         {
             if (frame.Type != FrameType.RelayJoined) return;
