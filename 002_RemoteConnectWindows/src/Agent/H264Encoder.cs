@@ -11,6 +11,7 @@
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using RemoteConnect.Windows.Infrastructure;
+using SharpGen.Runtime;
 using Vortice.MediaFoundation;
 
 namespace RemoteConnect.Windows.Agent;
@@ -530,6 +531,22 @@ internal sealed partial class H264Encoder : IDisposable
 
     /// <summary>Asks the encoder for a keyframe.</summary>
     public bool ForceKeyframe() => SetCodecValue(CodecApiForceKeyFrame, 1);
+
+    /// <summary>
+    /// ICodecAPI::SetValue (vtable slot 9, after IUnknown's three and six others) with a VT_UI4
+    /// variant; false when the encoder has no codec API or refuses the value.
+    /// </summary>
+    private unsafe bool SetCodecValue(Guid api, uint value)
+    {
+        if (_transform.QueryInterface(CodecApiInterface, out nint codecApi).Failure) return false;
+        try
+        {
+            var variant = new Variant { Type = VariantUInt32, UInt32 = value };
+            var setValue = (delegate* unmanaged[Stdcall]<nint, Guid*, Variant*, int>)(*(nint**)codecApi)[9];
+            return setValue(codecApi, &api, &variant) >= 0;
+        }
+        finally { ((delegate* unmanaged[Stdcall]<nint, uint>)(*(nint**)codecApi)[2])(codecApi); }
+    }
 
     private unsafe IMFSample CreateSample(ReadOnlySpan<byte> nv12, long timeHns)
     {

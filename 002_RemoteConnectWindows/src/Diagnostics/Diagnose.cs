@@ -73,7 +73,7 @@ internal static class Diagnose
             var output = new TextBox { IsReadOnly = true, FontFamily = new Avalonia.Media.FontFamily("Cascadia Mono,Consolas,monospace"), FontSize = 11, Height = 360, TextWrapping = Avalonia.Media.TextWrapping.NoWrap, FlowDirection = Avalonia.Media.FlowDirection.LeftToRight };
             // The click action starts empty and the button starts disabled; the real handler is
             // attached once the zip path is known.
-            var show = Kit.Button(Strings.ShowInFolder, () => { }, secondary: true);
+            var show = Kit.Button(Strings.ShowInFolder, () => { }, primary: false);
             show.IsEnabled = false;
             var buttons = Kit.Row(8, Kit.Button(Strings.Close, window.Close), show);
             buttons.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right;
@@ -179,7 +179,7 @@ internal static class Diagnose
             // Wait returns false after 5 s without cancelling the connect; a refused connection
             // surfaces as an exception from Wait instead.
             if (!tcp.ConnectAsync(parts[0], int.Parse(parts[1])).Wait(TimeSpan.FromSeconds(5)))
-                throw new TimeoutException("no answer in 5 s (firewall or proxy?)");
+                throw new System.TimeoutException("no answer in 5 s (firewall or proxy?)");
             return $"reachable in {stopwatch.ElapsedMilliseconds} ms";
         });
         report.Check("updates", () =>

@@ -114,6 +114,15 @@ internal sealed class MessagePipe : IDisposable
     }
 
     public void Dispose() => Close();
+
+    /// <summary>Message types between the tray and the service: 1–7 from the tray, 101 and up from the service.</summary>
+    public static class TrayMessages
+    {
+        public const byte Hello = 1, ApprovalResponse = 2, DisconnectRequest = 3, ReloadConfiguration = 4,
+            CheckForUpdate = 5, InstallUpdate = 6, RenameHost = 7;
+
+        public const byte Status = 101, Approval = 102, ApprovalDismissed = 103, LockRequest = 104;
+    }
 }
 
 /// <summary>What the agent needs to know at start.</summary>

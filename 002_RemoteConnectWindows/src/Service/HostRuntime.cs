@@ -125,7 +125,7 @@ internal sealed class HostRuntime : IDisposable
             MacAddresses = WakeOnLan.MacAddresses(),
             WakesNeighbors = true,
             SigningKey = _identity.SigningKey.PublicKey
-        }, signChallenge: _identity.SigningKey.Sign);
+        }, sign: _identity.SigningKey.Sign);
         _relay.Log += Log.Info;
         _relay.StatusChanged += online =>
         {
@@ -231,7 +231,7 @@ internal sealed class HostRuntime : IDisposable
             {
                 Log.Info($"refusing {via} connection from {connection.RemoteDescription}: busy");
                 // Closing right after Send could lose the answer; give it time to go out.
-                connection.Send(ControlCoding.Frame(FrameType.Error, new ErrorMessage { Message = "busy" }));
+                connection.Send(ControlCoding.Frame(FrameType.ErrorMessage, new ErrorMessage { Message = "busy" }));
                 connection.Start();
                 _ = Task.Delay(500).ContinueWith(_ => connection.Close());
                 return;
@@ -245,10 +245,10 @@ internal sealed class HostRuntime : IDisposable
                 _trust,
                 _password.Verifier,
                 _agents.Media,
-                localApproval: () => _trays.CanPrompt,
+                canPrompt: () => _trays.CanPrompt,
                 passwordLimiter: _passwordLimiter,
-                fileStore: new UserDownloadsStore(),
-                copiedFiles: new UserCopiedFiles(_agents));
+                files: new UserDownloadsStore(),
+                copied: new UserCopiedFiles(_agents));
             session.Log += m => Log.Info("session: " + m);
             // The session is captured so that a late Ended event from a replaced session cannot
             // clear the newer one.
@@ -273,8 +273,8 @@ internal sealed class HostRuntime : IDisposable
                 // The tray countdown matches the session's own approval timeout, in whole seconds.
                 _trays.RequestApproval(new TrayApprovalRequest(token, e.PeerName, (int)HostSession.ApprovalTimeout.TotalSeconds));
                 break;
-            case HostSessionState.Active:
-            case HostSessionState.Ended:
+            case HostSessionState.Streaming:
+            case HostSessionState.Closed:
                 string? pending;
                 lock (_gate)
                 {
@@ -282,7 +282,7 @@ internal sealed class HostRuntime : IDisposable
                     _pendingToken = null;
                     // Cleared only if _active is still this session, which leaves any newer
                     // session alone.
-                    if (e.State == HostSessionState.Ended && ReferenceEquals(_active, session)) _active = null;
+                    if (e.State == HostSessionState.Closed && ReferenceEquals(_active, session)) _active = null;
                 }
 
                 // Going active or ending removes any prompt still on screen, for example when the
@@ -438,7 +438,7 @@ internal sealed class HostRuntime : IDisposable
                 _updates?.Available?.Version,
                 _updates?.Current.ToString() ?? "Idle",
                 _updates?.Error,
-                HasSavedName: ComputerName.Load() != null);
+                NameChosen: ComputerName.Load() != null);
         }
 
         _trays.Broadcast(status);

@@ -246,7 +246,7 @@ internal sealed class TrayBridge : IDisposable
             bool answered = response is 6 or 7; // IDYES or IDNO
             if (answered && _pendingApproval?.Token == request.Token)
                 ApprovalAnswered?.Invoke(new TrayApprovalResponse(request.Token,
-                    Allowed: response == Native.IDYES, RememberForever: false));
+                    Approve: response == Native.IDYES, AlwaysAllow: false));
         });
     }
 

@@ -521,6 +521,23 @@ internal sealed partial class MainWindow
         return tile;
     }
 
+    /// <summary>The last picture saved of this computer, or the app's icon until there is one.</summary>
+    private Control Screenshot(string deviceId, bool isWindows)
+    {
+        var path = System.IO.Path.Combine(_store.ThumbnailDirectory, deviceId + ".png");
+        Avalonia.Media.Imaging.Bitmap? picture = null;
+        try { if (File.Exists(path)) picture = new Avalonia.Media.Imaging.Bitmap(path); }
+        catch (Exception e) { Log.Warn($"thumbnail of {deviceId} unreadable: {e.Message}"); }
+        return new Border
+        {
+            Height = (_tileWidth - 16) * 9 / 16, CornerRadius = new CornerRadius(8), ClipToBounds = true,
+            Background = Background,
+            Child = picture is not null
+                ? new Image { Source = picture, Stretch = Stretch.UniformToFill }
+                : new Image { Source = AppIcon(), Width = 48, Height = 48, Opacity = isWindows ? 0.8 : 0.5 },
+        };
+    }
+
     /// <summary>Rename, remove and forget, shared by the right-click menu and the •••.</summary>
     private ContextMenu TileMenu(string deviceId, string name, bool forgettable)
     {

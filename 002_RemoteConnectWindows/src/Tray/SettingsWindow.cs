@@ -40,7 +40,7 @@ internal sealed class SettingsWindow
         });
         _passwordButton.HorizontalAlignment = HorizontalAlignment.Left;
 
-        _forgetButton = Button(Strings.ForgetAll, ForgetAll, danger: true);
+        _forgetButton = Button(Strings.ForgetAll, ForgetAll, destructive: true);
         _checkButton = Button(Strings.CheckForUpdates, client.CheckForUpdates);
 
         var diagnostics = Button(Strings.Diagnostics, () => Elevation.RunElevated(["--diagnose"]));

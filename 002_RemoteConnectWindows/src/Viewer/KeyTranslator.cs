@@ -26,11 +26,11 @@ internal static class KeyTranslator
     {
         var m = (ProtocolModifiers)0;
         if (keys.HasFlag(KeyModifiers.Shift)) m |= ProtocolModifiers.Shift;
-        if (keys.HasFlag(KeyModifiers.Alt)) m |= ProtocolModifiers.Alt;
+        if (keys.HasFlag(KeyModifiers.Alt)) m |= ProtocolModifiers.Option;
         // This swap must stay mirrored with the Meta line below and with the side-specific arms in
         // KeyCode. Otherwise the flag and the key code sent for the same held key would disagree.
-        if (keys.HasFlag(KeyModifiers.Control)) m |= macHost ? ProtocolModifiers.Cmd : ProtocolModifiers.Ctrl;
-        if (keys.HasFlag(KeyModifiers.Meta)) m |= macHost ? ProtocolModifiers.Ctrl : ProtocolModifiers.Cmd;
+        if (keys.HasFlag(KeyModifiers.Control)) m |= macHost ? ProtocolModifiers.Command : ProtocolModifiers.Control;
+        if (keys.HasFlag(KeyModifiers.Meta)) m |= macHost ? ProtocolModifiers.Control : ProtocolModifiers.Command;
         return m;
     }
 

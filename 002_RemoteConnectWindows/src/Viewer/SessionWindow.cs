@@ -501,7 +501,7 @@ internal sealed class SessionWindow : ViewerSession.IListener
         try
         {
             // Null until a picture exists. Saved as the device id plus ".png", at most 480 wide.
-            var bitmap = _screen.Snapshot(maxWidth: 480);
+            var bitmap = _screen.Snapshot(maxPixels: 480);
             if (bitmap is null) return;
             Directory.CreateDirectory(_store.ThumbnailDirectory);
             bitmap.Save(Path.Combine(_store.ThumbnailDirectory, _deviceId + ".png"));

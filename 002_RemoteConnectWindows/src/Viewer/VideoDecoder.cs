@@ -580,6 +580,20 @@ internal sealed partial class VideoDecoder : IDisposable
         private static readonly Guid LowLatencyMode = new("9c27891a-ed7a-40e1-88e8-b22727a024ee");
         private static readonly Guid CodecApiInterface = new("901db4c7-31ce-41a2-85dc-8fa0bf41b8da");
 
+        /// <summary>ICodecAPI::SetValue (vtable slot 9) of the low-latency mode with a VT_BOOL true.</summary>
+        private bool SetLowLatencyThroughCodecApi()
+        {
+            if (_transform.QueryInterface(CodecApiInterface, out nint codecApi).Failure) return false;
+            try
+            {
+                var api = LowLatencyMode;
+                var variant = new Variant { Type = VariantBool, Bool = -1 };
+                var setValue = (delegate* unmanaged[Stdcall]<nint, Guid*, Variant*, int>)(*(nint**)codecApi)[9];
+                return setValue(codecApi, &api, &variant) >= 0;
+            }
+            finally { ((delegate* unmanaged[Stdcall]<nint, uint>)(*(nint**)codecApi)[2])(codecApi); }
+        }
+
         private readonly IMFTransform _transform;
         /// <summary>
         /// The stream header's size, used to crop padding when the output type declares no
