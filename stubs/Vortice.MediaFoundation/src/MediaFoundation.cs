@@ -26,7 +26,6 @@ public enum TMessageType
     MessageCommandFlush = 0,
     MessageCommandDrain = 1,
     MessageNotifyBeginStreaming = 0x10000000,
-    MessageNotifyEndStreaming = 0x10000001,
     MessageNotifyEndOfStream = 0x10000002,
     MessageNotifyStartOfStream = 0x10000003,
     CommandFlush = MessageCommandFlush,
@@ -46,7 +45,7 @@ public enum MediaEventTypes
 [Flags]
 public enum EnumFlag : uint
 {
-    SyncMft = 0x1, AsyncMft = 0x2, Hardware = 0x4, LocalMft = 0x10, SortAndFilter = 0x40,
+    SyncMft = 0x1, Hardware = 0x4, LocalMft = 0x10, SortAndFilter = 0x40,
 }
 
 [Flags]
@@ -65,7 +64,6 @@ public struct OutputStreamInfo
 {
     public int Flags;
     public int Size;
-    public int Alignment;
 }
 
 public struct OutputDataBuffer
@@ -130,7 +128,6 @@ public class IMFAttributes : IDisposable
     public void Set(Guid key, uint value) { lock (_values) _values[key] = value; }
     public void Set(Guid key, ulong value) { lock (_values) _values[key] = value; }
     public void Set(Guid key, Guid value) { lock (_values) _values[key] = value; }
-    public void Set(Guid key, byte[] value) { lock (_values) _values[key] = value; }
     public void Set(Guid key, string value) { lock (_values) _values[key] = value; }
 
     private T Get<T>(Guid key)
@@ -142,7 +139,6 @@ public class IMFAttributes : IDisposable
     }
 
     public Guid GetGUID(Guid key) => Get<Guid>(key);
-    public uint GetUInt32(Guid key) => Get<uint>(key);
     public ulong GetUInt64(Guid key) => Get<ulong>(key);
     public byte[] GetBlob(Guid key) => Get<byte[]>(key);
     public string? GetAllocatedString(Guid key) => Get<string>(key);
@@ -155,11 +151,6 @@ public class IMFAttributes : IDisposable
             value = default!;
             return false;
         }
-    }
-
-    internal void CopyTo(IMFAttributes other)
-    {
-        lock (_values) foreach (var (key, value) in _values) lock (other._values) other._values[key] = value;
     }
 
     public virtual void Dispose() { }
@@ -179,7 +170,6 @@ public class IMFMediaBuffer : IDisposable
 
     internal IMFMediaBuffer(int maxLength) => Data = GC.AllocateArray<byte>(maxLength, pinned: true);
 
-    public int MaxLength => Data.Length;
     public int CurrentLength { get; set; }
 
     public unsafe void Lock(out nint data, out int maxLength, out int currentLength)
