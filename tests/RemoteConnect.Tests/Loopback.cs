@@ -44,6 +44,13 @@ internal static class Loopback
         IFileStore? files = null, ICopiedFiles? copied = null)
     {
         var (hostConnection, viewerConnection) = await PairAsync();
+        return Start(hostConnection, viewerConnection, password, canPrompt, files, copied);
+    }
+
+    /// <summary>Host and viewer sessions over connections made elsewhere.</summary>
+    public static Pair Start(FrameConnection hostConnection, FrameConnection viewerConnection, string? password = null,
+        bool canPrompt = false, IFileStore? files = null, ICopiedFiles? copied = null)
+    {
         var pair = new Pair(new TrustStore(TempDir(), PassthroughProtector.Instance));
         pair.Host = new HostSession(hostConnection, Identity("Host"), pair.Trust,
             password is null ? null : Pairing.Verifier(password), pair.Media, () => canPrompt,

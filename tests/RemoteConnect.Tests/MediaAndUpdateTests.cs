@@ -13,6 +13,7 @@ using Xunit;
 
 namespace RemoteConnect.Tests;
 
+[Collection("UDP port 9")]
 public sealed class MediaAndUpdateTests
 {
     [Fact]

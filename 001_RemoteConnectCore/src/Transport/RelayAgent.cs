@@ -110,7 +110,8 @@ public sealed class RelayAgent : IDisposable
                     else if (frame.Type == FrameType.RelayWake)
                     {
                         var wake = ControlCoding.Decode<RelayWakeMessage>(frame.Payload);
-                        Log?.Invoke($"waking a computer on this network ({WakeOnLan.Send(wake.MacAddresses)} packet(s))");
+                        var sent = WakeOnLan.Send(wake.MacAddresses);
+                        Log?.Invoke($"waking a computer on this network ({sent} packet(s))");
                     }
                     else if (frame.Type == FrameType.RelayRegisterChallenge && _sign != null)
                     {
