@@ -119,8 +119,7 @@ public sealed class Relay : IDisposable
             Error(peer, "registration refused: bad proof");
             return;
         }
-        if (peer.DeviceId != null && _online.GetValueOrDefault(peer.DeviceId) == peer) _online.Remove(peer.DeviceId);
-        peer.DeviceId = info.DeviceId;
+        if (peer.Info != null && _online.GetValueOrDefault(peer.Info.DeviceId) == peer) _online.Remove(peer.Info.DeviceId);
         peer.Info = info;
         _online[info.DeviceId] = peer;
         _seen[info.DeviceId] = (info, peer.PublicAddress);
@@ -206,10 +205,10 @@ public sealed class Relay : IDisposable
         lock (_gate)
         {
             _peers.Remove(peer);
-            if (peer.DeviceId != null && _online.GetValueOrDefault(peer.DeviceId) == peer)
+            if (peer.Info != null && _online.GetValueOrDefault(peer.Info.DeviceId) == peer)
             {
-                _online.Remove(peer.DeviceId);
-                _log($"{peer.DeviceId} went offline");
+                _online.Remove(peer.Info.DeviceId);
+                _log($"{peer.Info.DeviceId} went offline");
             }
             if (peer.Token != null && _tokens.GetValueOrDefault(peer.Token) == peer) _tokens.Remove(peer.Token);
         }
@@ -245,7 +244,7 @@ public sealed class Relay : IDisposable
         public long LastHeard = Environment.TickCount64;
         public RelayRegisterMessage? Pending;
         public byte[]? Nonce;
-        public string? DeviceId;
+        /// <summary>The registration in force on this connection, if any.</summary>
         public RelayRegisterMessage? Info;
         public string? Token;
     }

@@ -54,15 +54,8 @@ public sealed class RelayTests : IDisposable
         return (agent, identity.DeviceId);
     }
 
-    private async Task UntilOnline(string id, bool online)
-    {
-        var deadline = DateTime.UtcNow + Loopback.Wait;
-        while ((await RelayPresence.QueryAsync([id], _server))?.Contains(id) != online)
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out");
-            await Task.Delay(20);
-        }
-    }
+    private Task UntilOnline(string id, bool online) =>
+        SessionTests.Until(async () => (await RelayPresence.QueryAsync([id], _server))?.Contains(id) == online);
 
     [Fact]
     public async Task A_registered_host_is_dialed_directly_and_through_the_relay_tunnel()
@@ -114,7 +107,7 @@ public sealed class RelayTests : IDisposable
         byte[] mac = [0x02, 0x00, 0x5E, 0x10, 0x00, 0x2A];
         listener.Client.ReceiveTimeout = 5000;
         var remote = new IPEndPoint(IPAddress.Any, 0);
-        // Another test's packets may share the port; the sleeper's is the one with its MAC.
+        // Other traffic may reach port 9; the sleeper's packet is the one with its MAC.
         while (!listener.Receive(ref remote).AsSpan(6, 6).SequenceEqual(mac)) { }
     }
 }

@@ -103,10 +103,12 @@ public sealed class SessionTests
         await pump;
     }
 
-    internal static async Task Until(Func<bool> condition)
+    internal static Task Until(Func<bool> condition) => Until(() => Task.FromResult(condition()));
+
+    internal static async Task Until(Func<Task<bool>> condition)
     {
         var deadline = DateTime.UtcNow + Loopback.Wait;
-        while (!condition())
+        while (!await condition())
         {
             Assert.True(DateTime.UtcNow < deadline, "timed out");
             await Task.Delay(20);
