@@ -1,16 +1,23 @@
 /*
  * The Windows program's parts that run on any machine: the viewer's self-test over the embedded
  * stream, the agent's H.264 encoder feeding the viewer's decoder (both through the Media
- * Foundation stand-in), and the viewer's key translation.
+ * Foundation stand-in), the viewer's key translation, and its remote screen's keys in a headless
+ * Avalonia app.
  */
 using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using RemoteConnect.Core.Media;
 using RemoteConnect.Core.Protocol;
 using RemoteConnect.Windows.Agent;
 using RemoteConnect.Windows.Diagnostics;
+using RemoteConnect.Windows.Ui;
 using RemoteConnect.Windows.Viewer;
 using Xunit;
 using AvaloniaModifiers = Avalonia.Input.KeyModifiers;
+using KeyModifiers = RemoteConnect.Core.Protocol.KeyModifiers;
 
 namespace RemoteConnect.Tests;
 
@@ -73,5 +80,29 @@ public sealed class WindowsTests
         Assert.Equal(KeyModifiers.Command | KeyModifiers.Option | KeyModifiers.Shift, KeyTranslator.Modifiers(keys, macHost: true));
         Assert.Equal(KeyModifiers.Command, KeyTranslator.Modifiers(AvaloniaModifiers.Meta, macHost: false));
         Assert.Equal((ushort)59, KeyTranslator.KeyCode(Avalonia.Input.PhysicalKey.ControlLeft, macHost: false));
+    }
+
+    [Fact]
+    public async Task A_typed_letter_goes_out_as_text_and_Ctrl_C_as_a_key()
+    {
+        using var session = HeadlessUnitTestSession.StartNew(typeof(UiApp));
+        var (sent, handled) = await session.Dispatch(() =>
+        {
+            var sent = new List<InputEvent>();
+            var handled = new List<bool>();
+            var screen = new RemoteScreen { Send = batch => sent.AddRange(batch) };
+            var window = new Window { Content = screen };
+            window.AddHandler(InputElement.KeyDownEvent, (_, e) => handled.Add(e.Handled), RoutingStrategies.Bubble, handledEventsToo: true);
+            window.Show();
+            screen.Focus();
+            // A handled KeyDown stops the platform's text input, so the letter's KeyDown must stay unhandled.
+            window.KeyPressQwerty(PhysicalKey.A, RawInputModifiers.None);
+            window.KeyTextInput("a");
+            window.KeyReleaseQwerty(PhysicalKey.A, RawInputModifiers.None);
+            window.KeyPressQwerty(PhysicalKey.C, RawInputModifiers.Control);
+            return (sent, handled);
+        }, CancellationToken.None);
+        Assert.Equal([false, true], handled);
+        Assert.Equal(new InputEvent[] { new InputEvent.Text("a"), new InputEvent.KeyDown(8, KeyModifiers.Control) }, sent);
     }
 }
