@@ -1,13 +1,15 @@
 /*
  * Screen capture into a BGRA FrameSurface. DxgiCapturer uses desktop duplication on the monitor's
  * adapter and output, copying each new frame through a staging texture; GdiCapturer copies the
- * monitor's rectangle from the screen with BitBlt, for desktops duplication can't reach.
+ * monitor's rectangle from the screen with BitBlt, for desktops duplication can't reach. Neither
+ * takes the pointer, which FrameSurface.WithCursor draws in.
  */
 using System.Runtime.InteropServices;
 using SharpGen.Runtime;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using RemoteConnect.Windows.Interop;
 
 namespace RemoteConnect.Windows.Agent;
 
@@ -19,15 +21,53 @@ internal interface IScreenCapturer : IDisposable
     CaptureResult Capture(FrameSurface surface, int timeoutMs);
 }
 
-/// <summary>A top-down BGRA picture, four bytes a pixel with no row padding.</summary>
+/// <summary>A top-down BGRA picture, four bytes a pixel with no row padding. WithCursor draws the
+/// pointer on a copy in a DIB section kept until Dispose, so Pixels stays as captured.</summary>
 internal sealed class FrameSurface(int width, int height) : IDisposable
 {
+    private IntPtr _dc, _bitmap, _bits;
+
     public int Width { get; } = width;
     public int Height { get; } = height;
     public int Stride => Width * 4;
     public byte[] Pixels { get; } = new byte[width * height * 4];
 
-    public void Dispose() { }
+    /// <summary>The picture with the current pointer drawn at its place; left and top are the
+    /// picture's corner on the virtual screen.</summary>
+    public unsafe ReadOnlySpan<byte> WithCursor(int left, int top)
+    {
+        if (_dc == IntPtr.Zero)
+        {
+            _dc = GdiCapturer.CreateCompatibleDC(IntPtr.Zero);
+            var header = new GdiCapturer.BitmapInfoHeader
+            {
+                Size = sizeof(GdiCapturer.BitmapInfoHeader), Width = Width, Height = -Height, Planes = 1, BitCount = 32,
+            };
+            _bitmap = GdiCapturer.CreateDIBSection(_dc, ref header, 0, out _bits, IntPtr.Zero, 0);
+            GdiCapturer.SelectObject(_dc, _bitmap);
+        }
+        if (_bits == IntPtr.Zero) return Pixels;
+        var drawn = new Span<byte>((void*)_bits, Pixels.Length);
+        Pixels.CopyTo(drawn);
+        var cursor = new Native.CURSORINFO { cbSize = sizeof(Native.CURSORINFO) };
+        if (Native.GetCursorInfo(ref cursor) && (cursor.flags & Native.CURSOR_SHOWING) != 0
+            && Native.GetIconInfo(cursor.hCursor, out var icon))
+        {
+            // GetIconInfo hands back copies of the cursor's bitmaps, which the caller deletes.
+            GdiCapturer.DeleteObject(icon.hbmMask);
+            GdiCapturer.DeleteObject(icon.hbmColor);
+            Native.DrawIconEx(_dc, cursor.x - left - icon.xHotspot, cursor.y - top - icon.yHotspot, cursor.hCursor,
+                0, 0, 0, IntPtr.Zero, Native.DI_NORMAL);
+            Native.GdiFlush();
+        }
+        return drawn;
+    }
+
+    public void Dispose()
+    {
+        if (_dc != IntPtr.Zero) GdiCapturer.DeleteDC(_dc);
+        if (_bitmap != IntPtr.Zero) GdiCapturer.DeleteObject(_bitmap);
+    }
 }
 
 internal sealed class DxgiCapturer : IScreenCapturer
@@ -144,7 +184,7 @@ internal sealed class GdiCapturer(MonitorInfo monitor) : IScreenCapturer
     public void Dispose() { }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct BitmapInfoHeader
+    internal struct BitmapInfoHeader
     {
         public int Size, Width, Height;
         public short Planes, BitCount;
@@ -153,10 +193,10 @@ internal sealed class GdiCapturer(MonitorInfo monitor) : IScreenCapturer
 
     [DllImport("user32.dll")] private static extern IntPtr GetDC(IntPtr window);
     [DllImport("user32.dll")] private static extern int ReleaseDC(IntPtr window, IntPtr dc);
-    [DllImport("gdi32.dll")] private static extern IntPtr CreateCompatibleDC(IntPtr dc);
-    [DllImport("gdi32.dll")] private static extern bool DeleteDC(IntPtr dc);
-    [DllImport("gdi32.dll")] private static extern IntPtr CreateDIBSection(IntPtr dc, ref BitmapInfoHeader info, uint usage, out IntPtr bits, IntPtr section, uint offset);
-    [DllImport("gdi32.dll")] private static extern IntPtr SelectObject(IntPtr dc, IntPtr obj);
-    [DllImport("gdi32.dll")] private static extern bool DeleteObject(IntPtr obj);
+    [DllImport("gdi32.dll")] internal static extern IntPtr CreateCompatibleDC(IntPtr dc);
+    [DllImport("gdi32.dll")] internal static extern bool DeleteDC(IntPtr dc);
+    [DllImport("gdi32.dll")] internal static extern IntPtr CreateDIBSection(IntPtr dc, ref BitmapInfoHeader info, uint usage, out IntPtr bits, IntPtr section, uint offset);
+    [DllImport("gdi32.dll")] internal static extern IntPtr SelectObject(IntPtr dc, IntPtr obj);
+    [DllImport("gdi32.dll")] internal static extern bool DeleteObject(IntPtr obj);
     [DllImport("gdi32.dll")] private static extern bool BitBlt(IntPtr dest, int x, int y, int width, int height, IntPtr source, int sx, int sy, int rop);
 }

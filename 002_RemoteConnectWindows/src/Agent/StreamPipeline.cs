@@ -4,7 +4,8 @@
  * can't be had), scales and converts each picture to NV12 and feeds the H.264 encoder at up to the
  * requested frame rate. Each encoded access unit becomes a VideoPacket; a new SPS/PPS first goes
  * out as a VideoConfigMessage. VideoFlowControl, fed by the viewer's acks, drops frames and moves
- * the bitrate when the link is congested.
+ * the bitrate when the link is congested. Unless the viewer hides it, the pointer is drawn into each
+ * picture before it is converted.
  */
 using System.Diagnostics;
 using RemoteConnect.Core.Media;
@@ -126,7 +127,8 @@ internal sealed class StreamPipeline(
                         _keyframeWanted = false;
                         encoder.ForceKeyframe();
                     }
-                    FrameConverter.BgraToNv12(surface.Pixels, surface.Width, surface.Height, surface.Stride, nv12, width, height);
+                    FrameConverter.BgraToNv12(start.HideCursor ? surface.Pixels : surface.WithCursor(monitor.Left, monitor.Top),
+                        surface.Width, surface.Height, surface.Stride, nv12, width, height);
                     encoder.Encode(nv12, clock.Elapsed.Ticks);
                 }
             }

@@ -1,7 +1,7 @@
 /*
  * The Windows calls the service, agent and tray make directly: terminal-services sessions and
  * message boxes, tokens and launching a process into a user's session, input desktops, locking
- * the workstation and the secure attention sequence.
+ * the workstation and the secure attention sequence, and the pointer the agent draws into its picture.
  */
 using System.Runtime.InteropServices;
 
@@ -22,6 +22,8 @@ internal static class Native
     public const int UOI_NAME = 2;
     public const uint MB_YESNO = 0x00000004, MB_ICONQUESTION = 0x00000020, MB_SETFOREGROUND = 0x00010000;
     public const int IDYES = 6;
+    public const int CURSOR_SHOWING = 0x00000001;
+    public const uint DI_NORMAL = 0x0003;
 
     private const int WTSActive = 0;
 
@@ -62,6 +64,21 @@ internal static class Native
     {
         public uint Level;
         public WTSINFOEX_LEVEL1 Level1;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct CURSORINFO
+    {
+        public int cbSize, flags;
+        public IntPtr hCursor;
+        public int x, y; // ptScreenPos
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct ICONINFO
+    {
+        public int fIcon, xHotspot, yHotspot;
+        public IntPtr hbmMask, hbmColor;
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -158,4 +175,17 @@ internal static class Native
 
     [DllImport("sas.dll")]
     public static extern void SendSAS(bool asUser);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern bool GetCursorInfo(ref CURSORINFO info);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern bool GetIconInfo(IntPtr icon, out ICONINFO info);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern bool DrawIconEx(IntPtr dc, int x, int y, IntPtr icon, int width, int height, uint step,
+        IntPtr flickerFreeBrush, uint flags);
+
+    [DllImport("gdi32.dll")]
+    public static extern bool GdiFlush();
 }
