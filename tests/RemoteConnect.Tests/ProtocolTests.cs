@@ -1,12 +1,15 @@
 /*
  * The wire formats the jobs rest on: frames split across reads, input event batches, modifier
- * tracking, the receiver's refusals, and the sealed channel refusing replays.
+ * tracking, the receiver's refusals, the sealed channel refusing replays, and video flow control
+ * on a long clean link.
  */
+using System.Reflection;
 using System.Security.Cryptography;
 using RemoteConnect.Core.Crypto;
 using RemoteConnect.Core.Host;
 using RemoteConnect.Core.Input;
 using RemoteConnect.Core.Protocol;
+using RemoteConnect.Core.Transport;
 using Xunit;
 
 namespace RemoteConnect.Tests;
@@ -48,6 +51,21 @@ public sealed class ProtocolTests
         Assert.Throws<MalformedFrameException>(() => InputEventCodec.Decode(encoded[..^1]));
         Assert.Throws<MalformedFrameException>(() => InputEventCodec.Decode([0, 1, 9]));
         Assert.Throws<MalformedFrameException>(() => InputEventCodec.Decode([0, 1, 3, 3]));
+    }
+
+    [Fact]
+    public void Flow_control_keeps_only_two_seconds_of_deliveries_on_a_clean_link()
+    {
+        var flow = new VideoFlowControl(8_000_000, now: 0);
+        // 20 seconds at 30 frames a second, each acked 50 ms later: no congestion ever.
+        for (ulong frame = 0; frame < 600; frame++)
+        {
+            flow.DidSend(frame, 10_000, now: frame / 30.0);
+            flow.DidAck(frame, now: frame / 30.0 + 0.05);
+        }
+        var delivered = (System.Collections.ICollection)typeof(VideoFlowControl)
+            .GetField("_delivered", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(flow)!;
+        Assert.InRange(delivered.Count, 60, 61);
     }
 
     [Fact]

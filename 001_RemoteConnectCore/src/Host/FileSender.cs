@@ -172,9 +172,9 @@ public sealed class FileSender(Action<WireFrame> send) : IDisposable
                 int want = (int)Math.Min((ulong)buffer.Length, next.File.Size - next.Sent);
                 int read;
                 try { read = next.Stream!.Read(buffer, 0, want); }
-                catch { read = 0; }
-                // A zero read before the size is reached means the file shrank or the read threw;
-                // the viewer gets a cancelled FileEnd.
+                catch (Exception e) { Log?.Invoke("can't read \"" + next.File.Name + "\": " + e.Message); read = 0; }
+                // A zero read before the size is reached means the file shrank or the read threw
+                // (reported like an open failure); the viewer gets a cancelled FileEnd.
                 if (read == 0)
                 {
                     _send(ControlCoding.Frame(FrameType.FileEnd, new FileEndMessage { Id = next.Id, Cancelled = true }));

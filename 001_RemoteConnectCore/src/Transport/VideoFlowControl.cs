@@ -114,7 +114,8 @@ public sealed class VideoFlowControl
             var sample = _inFlight[index];
             var rtt = arrivedAt - sample.sentAt;
             // Acks are cumulative: the bytes of every frame up to and including the acked one
-            // count as delivered now.
+            // count as delivered now. Only the last 2 seconds, which DeliveryRate reads, are kept.
+            _delivered.RemoveAll(d => arrivedAt - d.at > 2);
             _delivered.Add((arrivedAt, _inFlight.Take(index + 1).Sum(f => f.bytes)));
             _inFlight.RemoveRange(0, index + 1);
 

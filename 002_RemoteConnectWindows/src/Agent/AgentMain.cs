@@ -197,9 +197,11 @@ internal static class AgentMain
             closed.Wait();
 
             // Called only after the pipe closes, so the control thread finishes the actions
-            // already queued and leaves its loop. Being a background thread, it does not keep the
-            // process alive.
+            // already queued and leaves its loop. It is joined before the queue, pipeline and
+            // pipe are disposed, so no action runs against them after disposal.
             control.CompleteAdding();
+
+            controlThread.Join();
 
             Log.Info("service pipe closed; agent exiting");
 

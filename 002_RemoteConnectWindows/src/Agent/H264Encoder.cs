@@ -763,10 +763,6 @@ internal sealed partial class H264Encoder : IDisposable
 
     {
 
-        _outputSample?.Dispose();
-
-        _outputSample = null;
-
         // Setting _stopping and completing the inbox ends both loops and wakes an event thread
         // blocked in Take.
         _stopping = true;
@@ -789,6 +785,11 @@ internal sealed partial class H264Encoder : IDisposable
         // The event thread gets at most one second to finish. Frames still in the inbox are
         // released afterwards, before the event generator and transform.
         _eventThread?.Join(1000);
+
+        // The reused output sample goes only once the event thread has stopped draining into it.
+        _outputSample?.Dispose();
+
+        _outputSample = null;
 
         while (_inbox.TryTake(out IMFSample? leftover)) leftover.Dispose();
 

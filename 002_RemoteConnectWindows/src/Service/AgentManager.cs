@@ -241,6 +241,7 @@ internal sealed class AgentManager : IDisposable
             Log.Warn("agent did not connect in time");
             server.Dispose();
             TryKill(process);
+            process.Dispose();
             // No fields are set, so the next loop pass sees no agent and launches again.
             return;
         }
@@ -340,6 +341,7 @@ internal sealed class AgentManager : IDisposable
         }
         pipe?.Close();
         if (process != null && !process.WaitForExit(2000)) TryKill(process);
+        process?.Dispose();
     }
 
     private static void TryKill(Process process)
@@ -455,9 +457,11 @@ internal sealed class AgentManager : IDisposable
     public void Dispose()
     {
         // The flag is set before the wake, so the loop sees it as soon as it wakes and exits. The
-        // agent is then stopped.
+        // loop is joined, so a restart still in progress publishes its agent before the agent is
+        // stopped.
         _disposed = true;
         _wake.Set();
+        if (_thread.IsAlive) _thread.Join();
         StopAgent();
     }
 }

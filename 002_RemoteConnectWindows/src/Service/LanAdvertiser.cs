@@ -121,6 +121,8 @@ internal sealed class LanAdvertiser : IDisposable
         {
             try { DnsServiceDeRegister(_request, IntPtr.Zero); } catch (Exception) { }
         }
+        Marshal.FreeHGlobal(_request);
+        Marshal.FreeHGlobal(_address);
         _request = _instance = _address = IntPtr.Zero;
         _advertisedAddress = null;
     }

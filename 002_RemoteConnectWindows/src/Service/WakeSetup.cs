@@ -66,6 +66,9 @@ internal static class WakeSetup
                 "-EncodedCommand", Convert.ToBase64String(Encoding.Unicode.GetBytes(script))})
                 start.ArgumentList.Add(a);
             using var process = Process.Start(start)!;
+            // Standard error is drained in the background, so error text can't fill its pipe and
+            // stall the script.
+            process.BeginErrorReadLine();
             // ReadToEnd returns only once the script closes its output, so the wait that follows
             // bounds just the remaining exit.
             var output = process.StandardOutput.ReadToEnd();

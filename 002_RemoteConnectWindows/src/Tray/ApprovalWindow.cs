@@ -97,7 +97,8 @@ internal sealed class ApprovalWindow
         _window.Closing += (_, _) =>
         {
             // Closing without answering is the same as refusing — the service is told, otherwise
-            // it would wait out the full timeout for nobody.
+            // it would wait out the full timeout for nobody. The countdown ends with the window.
+            _timer.Stop();
             if (!_answered) { _answered = true; answer(false, false); }
         };
         _timer = new(TimeSpan.FromSeconds(1), DispatcherPriority.Normal, (_, _) =>

@@ -113,16 +113,16 @@ internal sealed class NearbyBrowser : IDisposable {
         if (!_resolving.TryAdd(instance, 0)) return;           // resolution already pending
         var request = Marshal.AllocHGlobal(Marshal.SizeOf<ResolveRequest>());
         var name = Marshal.StringToHGlobalUni(instance);
+        var cancel = Marshal.AllocHGlobal(IntPtr.Size * 2);
         // The context carries the browser and instance name back to OnResolved, which frees this
-        // handle.
-        var context = GCHandle.ToIntPtr(GCHandle.Alloc(new ResolveContext(this, instance, request, name)));
+        // handle and the unmanaged request, name and cancel buffer.
+        var context = GCHandle.ToIntPtr(GCHandle.Alloc(new ResolveContext(this, instance, request, name, cancel)));
         Marshal.StructureToPtr(new ResolveRequest {
             Version = 1,
             QueryName = name,
             Callback = Marshal.GetFunctionPointerForDelegate(Resolved),
             Context = context,
         }, request, false);
-        var cancel = Marshal.AllocHGlobal(IntPtr.Size * 2);
         // On any status but pending no callback will come, so the mark, handle and unmanaged
         // strings are released here.
         if (DnsServiceResolve(request, cancel) != DnsRequestPending) {
@@ -130,6 +130,7 @@ internal sealed class NearbyBrowser : IDisposable {
             GCHandle.FromIntPtr(context).Free();
             Marshal.FreeHGlobal(name);
             Marshal.FreeHGlobal(request);
+            Marshal.FreeHGlobal(cancel);
         }
     }
 
@@ -143,8 +144,11 @@ internal sealed class NearbyBrowser : IDisposable {
             var handle = GCHandle.FromIntPtr(context);
             // The handle is freed once its target is read; a second callback with the same context
             // would find nothing to read.
-            if (handle.Target is not ResolveContext { Browser: var self, Instance: var name }) return;
+            if (handle.Target is not ResolveContext { Browser: var self, Instance: var name } resolve) return;
             handle.Free();
+            Marshal.FreeHGlobal(resolve.Name);
+            Marshal.FreeHGlobal(resolve.Request);
+            Marshal.FreeHGlobal(resolve.Cancel);
             self._resolving.TryRemove(name, out _);
             // Only a zero status with instance data yields an entry; failures just clear the
             // pending mark so a later announcement can retry.
@@ -156,7 +160,7 @@ internal sealed class NearbyBrowser : IDisposable {
         }
     }
 
-    private sealed record ResolveContext(NearbyBrowser Browser, string Instance, nint Request, nint Name);
+    private sealed record ResolveContext(NearbyBrowser Browser, string Instance, nint Request, nint Name, nint Cancel);
 
     private void Record(string instance, ServiceInstance info) {
         // TXT keys match case-insensitively and a repeated key keeps its last value; a null value
@@ -212,7 +216,11 @@ internal sealed class NearbyBrowser : IDisposable {
         // not throw.
         try { if (_browseRequest != IntPtr.Zero) DnsServiceBrowseCancel(_cancel); }
         catch (Exception) { }
-        _browseRequest = IntPtr.Zero;
+        // The request, its query name and the cancel buffer go with the browse.
+        if (_browseRequest != IntPtr.Zero) Marshal.FreeHGlobal(Marshal.PtrToStructure<BrowseRequest>(_browseRequest).QueryName);
+        Marshal.FreeHGlobal(_browseRequest);
+        Marshal.FreeHGlobal(_cancel);
+        _browseRequest = _cancel = IntPtr.Zero;
         // _self is left rooted: queries still in flight call back into this object.
     }
 

@@ -459,8 +459,8 @@ internal sealed class SessionWindow : ViewerSession.IListener
         DispatcherTimer.RunOnce(() =>
         {
             if (_session is not { IsStreaming: true } session) return;
-            // Control with the select-all key on Windows, Option on a Mac.
-            var modifiers = windows ? KeyModifiers.Control : KeyModifiers.Option;
+            // Control with the select-all key on Windows, Command on a Mac.
+            var modifiers = windows ? KeyModifiers.Control : KeyModifiers.Command;
             session.Send(new InputEvent.KeyDown(MacA, modifiers), new InputEvent.KeyUp(MacA, modifiers),
                 new InputEvent.Text(password),
                 new InputEvent.KeyDown(MacReturn, KeyModifiers.None),
