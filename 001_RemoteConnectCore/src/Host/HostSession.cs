@@ -49,8 +49,8 @@ public sealed class HostSession
 
     /// <summary>
     /// How much video may queue unsent before the sender is treated as too slow
-    /// for the real-time stream and handled by the keyframe-rollback rule
-    /// (SPEC-PORT.md §17.1): frames beyond this are dropped and the host asks the
+    /// for the real-time stream and handled by the keyframe-rollback rule:
+    /// frames beyond this are dropped and the host asks the
     /// capture pipeline for a keyframe instead of letting delay accumulate.
     /// </summary>
     public const long VideoBacklogLimit = 4 * 1024 * 1024;
@@ -426,7 +426,7 @@ public sealed class HostSession
         }
 
         Log?.Invoke($"admission: {PeerLabel} asks to connect");
-        // A password alone is sufficient access (SPEC-PORT.md §10): when the
+        // A password alone is sufficient access: when the
         // computer is unattended but has one set, that's what the sender is
         // knocking for — it proves itself below instead of waiting on a person
         // who isn't there.
@@ -882,7 +882,7 @@ public sealed class HostSession
             {
                 if (!session._alive) return;
                 // A real-time stream that's fallen too far behind is no longer
-                // the screen (SPEC-PORT.md §17.2, rule 2). So keyframe rollback:
+                // the screen. So keyframe rollback:
                 // keyframes always go out, and the frames behind the backlog are
                 // abandoned until the next keyframe.
                 if (session._connection.QueuedBytes > VideoBacklogLimit && !packet.IsKeyframe)
