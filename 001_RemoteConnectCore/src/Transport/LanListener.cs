@@ -9,22 +9,24 @@ using System.Net.Sockets;
 namespace RemoteConnect.Core.Transport;
 
 /// <summary>
-/// 该类角色：局域网直连入口。
+/// The entry point for direct LAN connections.
 ///
-/// 在本机随机端口上监听所有网卡，每进来一条连接就包成 <see cref="FrameConnection"/> 交给调用方。
+/// Listens on all interfaces on a random local port and hands each incoming connection to the caller as a
+/// <see cref="FrameConnection"/>.
 /// </summary>
 public sealed class LanListener : IDisposable
 {
     private readonly TcpListener _listener = new(IPAddress.Any, 0);
     private readonly CancellationTokenSource _cts = new();
 
-    /// <summary>一个玩家 dial 进来了。由调用方决定怎么把这条连接交给对应的 session。</summary>
+    /// <summary>A viewer dialed in. The caller decides which session gets the connection.</summary>
     public event Action<FrameConnection>? Connection;
 
     public int Port { get; private set; }
 
-    /// <summary>启动监听，实际占用的端口见 <see cref="Port"/>。
-    /// 端口号是临时端口且只活在这个进程里（重启就换），不能写进任何持久连接信息。</summary>
+    /// <summary>Starts listening; the port actually taken is in <see cref="Port"/>.
+    /// The port is ephemeral and lives only as long as this process (a restart changes it), so it must not go into
+    /// any stored connection details.</summary>
     public void Start()
     {
         _listener.Start();

@@ -8,7 +8,8 @@ using System.Net.Sockets;
 namespace RemoteConnect.Core.Transport;
 
 /// <summary>
-/// 本机宣告的局域网地址：所有已启用、非回环、非隧道接口上的 IPv4 地址。
+/// The LAN addresses this machine announces: the IPv4 addresses of every interface that is up and is neither
+/// loopback nor a tunnel.
 /// </summary>
 public static class LocalAddresses
 {
@@ -17,7 +18,7 @@ public static class LocalAddresses
     /// </summary>
     public static List<string> List()
         => NetworkInterface.GetAllNetworkInterfaces()
-            // 排除回环与隧道接口。
+            // Loopback and tunnel interfaces are left out.
             .Where(n => n.OperationalStatus == OperationalStatus.Up
                         && n.NetworkInterfaceType is not (NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel))
             .SelectMany(n => n.GetIPProperties().UnicastAddresses)

@@ -13,40 +13,42 @@ using RemoteConnect.Core.Protocol;
 namespace RemoteConnect.Core.Transport;
 
 /// <summary>
-/// 该类角色：被连接的一方（受控端 / host / agent）的中继客户端。
-/// 主动连出到中继服务器、注册后一直挂着等"玩家来了"：收到 RelayIncoming 就反拨一条连接去
-/// 把那个会话的 host 一端塞进已有的 ClientSession 状态机。整个 host 类从此不知道自己被NAT挡住了。
+/// The relay client of the side being connected to, the host.
+/// It dials out to the relay server, registers, and then stays connected waiting for a viewer: on RelayIncoming it
+/// dials back a connection that carries the host end of that session into the usual HostSession handshake, so the
+/// host never needs to know it sits behind NAT.
 ///
-/// 与 RelayClient 的关系：RelayClient 由玩家（客户端）使用 → 控制连接 + 直连 + 回退中继一次性拨通；
-/// RelayAgent 由受控端使用 → 一条控制连接注册等入站、每个入站会话再反拨一条数据连接。
-/// 两边写成两个类而不是一个，是因为它们的生命周期不同：RelayClient 一次性，RelayAgent 需要自动重连（NAT 条目会过期）。
+/// Beside RelayDialer: the viewer uses RelayDialer once per connection (relay request, direct attempt, relay
+/// fallback); the host uses RelayAgent, one control connection that registers and waits, and one dial-back data
+/// connection per incoming session. They are two classes because their lifetimes differ: RelayDialer is one-shot,
+/// RelayAgent reconnects on its own (NAT entries expire).
 /// </summary>
 public sealed class RelayAgent : IDisposable
 {
     private readonly string _serverHost;
     private readonly int _serverPort;
-    private readonly Func<RelayRegisterMessage> _register;     // 每次注册重发（续租/访问码轮换都经此读当前值）
+    private readonly Func<RelayRegisterMessage> _register;     // called for every registration, so each one carries the current values
     private FrameConnection? _control;
     /// <summary>
     /// Used as a concurrent set, since only the keys matter; it lets Dispose reach dial-backs that
     /// have not paired yet.
     /// </summary>
-    private readonly ConcurrentDictionary<FrameConnection, byte> _pendingDials = new();  // 还在等 RelayJoined 的反拨
+    private readonly ConcurrentDictionary<FrameConnection, byte> _pendingDials = new();  // dial-backs still waiting for RelayJoined
     private readonly CancellationTokenSource _cts = new();
     private readonly Func<CancellationToken, Task<FrameConnection>> _connectControl;
     private readonly TimeSpan _retryDelay;
-    private readonly Func<byte[], byte[]>? _sign;              // 对注册挑战签名；为 null 时不应答挑战
+    private readonly Func<byte[], byte[]>? _sign;              // signs the registration challenge; when null, challenges go unanswered
 
     /// <summary>
-    /// 收到反拨连接（已发出 join、还没被对端碰过）。接住它、交给 ClientSession.AttachConnection。
-    /// 必须尽快订阅——订阅时它就可能已经收到 RelayJoined 帧并被回填。
+    /// A dial-back connection has paired (its join is sent and the viewer has not used it yet). The subscriber takes
+    /// it and hands it to a host session. Subscribe early: a connection may pair as soon as the agent starts.
     /// </summary>
     public event Action<FrameConnection>? IncomingConnection;
 
-    /// <summary>已注册到中继=true，掉线=false；设备列表据此变绿/灰。</summary>
+    /// <summary>True once registered with the relay, false when the link drops.</summary>
     public event Action<bool>? StatusChanged;
 
-    /// <summary>传输事件日志（"registered with relay ..." / 反拨失败 ...）。</summary>
+    /// <summary>Transport events for the log ("registered with relay ...", a failed dial-back ...).</summary>
     public event Action<string>? Log;
 
     public RelayAgent(string serverHost, int serverPort, Func<RelayRegisterMessage> register,
@@ -65,18 +67,22 @@ public sealed class RelayAgent : IDisposable
         _retryDelay = retryDelay ?? TimeSpan.FromSeconds(5);
     }
 
-    /// <summary>启动控制循环（fire-and-forget）。失败很常见：服务器没开 / 没公网 / 防火墙——退避重试，绝不抛到调用方。</summary>
+    /// <summary>Starts the control loop without waiting for it. Failures are common (server down, no internet, a
+    /// firewall): the loop waits and retries, and never throws to the caller.</summary>
     public void Start() => _ = Task.Run(ControlLoop);
 
-    /// <summary>受控端改了昵称 / 电量等 → 立刻重发一次注册帧让授权端看到最新，不必等下次重连。</summary>
+    /// <summary>The host's details changed, such as its name: sends the registration again at once, so viewers see
+    /// the change without waiting for the next reconnect.</summary>
     public void Reregister() => _control?.Send(ControlCoding.Frame(FrameType.RelayRegister, _register()));
 
-    /// <summary>收不到任何帧多久就认定死了。TCP keepalive 默认约 2 小时、host 在省电时没有空闲流量来触发它，两边会变成"互相等在读"。</summary>
+    /// <summary>How long without any frame before the link counts as dead. TCP keepalive defaults to about 2 hours,
+    /// and an idle host sends nothing to trigger it, so both ends would otherwise sit waiting to read.</summary>
     private const long SilenceLimitMs = 65_000;
 
     /// <summary>
-    /// 维持与中继服务器的控制连接。
-    /// 连接可能静默死亡——NAT 映射会悄悄过期。靠连接关闭回调之外再加静默超时，才不会永远以为自己已注册。
+    /// Keeps the control connection to the relay server up.
+    /// The connection can die silently when a NAT mapping expires. A silence timeout on top of the close callback
+    /// keeps the agent from believing forever that it is registered.
     /// </summary>
     private async Task ControlLoop()
     {
@@ -183,9 +189,9 @@ public sealed class RelayAgent : IDisposable
             return;
         }
 
-        // 反拨连接在收到 RelayJoined 之前没有任何会话可以接它。
-        // 30 秒没配上就丢掉——玩家那边会拨空，由玩家重连，比在这里堆积连接好；
-        // 但丢之前主动关掉，否则服务器那端的 session 会晾到它自己的超时。
+        // Until RelayJoined arrives, no session can take the dial-back.
+        // One not paired within 30 seconds is dropped: the viewer's dial then fails and the viewer reconnects, which
+        // beats piling up connections here. It is closed first, or the server's end would wait for its own timeout.
         var joined = 0;
         // Tracked until it pairs or closes, so Dispose can close it.
         _pendingDials[relay] = 0;
@@ -207,7 +213,8 @@ public sealed class RelayAgent : IDisposable
         relay.Send(ControlCoding.Frame(FrameType.RelayJoin,
             new RelayJoinMessage { SessionToken = token, Role = "host" }));
 
-        // 等 RelayJoined 的期限只对**配对**阶段成立。一旦配上就不再 Close，否则正在跑的会话会被一起掐掉。
+        // The deadline for RelayJoined applies only while pairing. A paired connection is not closed, or the running
+        // session would be cut off with it.
         try { await Task.Delay(TimeSpan.FromSeconds(30), _cts.Token); }
         catch (OperationCanceledException) { }
         // Paired connections are left alone; only an unpaired one is closed, including when

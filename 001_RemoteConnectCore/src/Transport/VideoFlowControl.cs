@@ -11,12 +11,13 @@ using System.Diagnostics;
 namespace RemoteConnect.Core.Transport;
 
 /// <summary>
-/// 视频流的背压控制。
+/// Back-pressure for the video stream.
 ///
-/// <para>作用在<b>发送侧</b>，靠一条很轻的应用层 ack 返回：确认的是这一帧的 PTS。</para>
+/// <para>It works on the <b>sending side</b>, driven by a light application-level ack that confirms a frame's PTS.</para>
 ///
-/// <para>延迟预算：队首积压超过基线 RTT 加 <see cref="QueueAllowance"/> 秒就丢帧，并记为拥塞；
-/// 码率每秒至多调整一次。</para>
+/// <para>Delay budget: when the head of the queue has waited longer than the base RTT plus
+/// <see cref="QueueAllowance"/> seconds, frames are dropped and congestion is noted; the bitrate changes at most
+/// once a second.</para>
 /// </summary>
 public sealed class VideoFlowControl
 {
@@ -25,21 +26,22 @@ public sealed class VideoFlowControl
     public const double KeyframeGrace = 0.6;
 
     private double? _baseRtt;
-    /// <summary>base RTT 只该在一个**合理的窗口**内保留——中继换路、链路切换之后的旧基线会把
-    /// 队列判定全部误判成拥塞。10 秒没有更低的样本就认定基线过期，用当前值重立。</summary>
+    /// <summary>The base RTT holds only for a limited time: after the relay route or the link changes, an old baseline
+    /// would make every queue check read as congestion. With no lower sample for 10 seconds the baseline counts as
+    /// stale and the current sample replaces it.</summary>
     private double _baseRttMeasuredAt;
 
     private int _maxBitrate;
     private int _bitrate;
-    // 无出站帧被确认超过这么久 → 判定此端已断。
+    // No sent frame acknowledged for this long means the other end is gone.
     public const double LostAfter = 2.0;
-    /// <summary>上一次调整的时刻。初值取构造时刻（与 <see cref="Now"/> 同一时钟），
-    /// 否则还没拿到任何确认就会先调整一次。</summary>
+    /// <summary>When the bitrate was last adjusted. It starts at the construction time (on the same clock as
+    /// <see cref="Now"/>), or an adjustment would happen before any ack arrived.</summary>
     private double _lastAdjustment;
     private bool _congestedSinceAdjustment;
     private bool _active;
 
-    /// <summary>单调时钟，单位秒。决不能用墙上时钟——它会被 NTP 校时往回打。</summary>
+    /// <summary>A monotonic clock in seconds. Never the wall clock: time synchronisation can move it backwards.</summary>
     public static double Now => Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency;
 
     public VideoFlowControl(int maxBitrate, double? now = null)
@@ -50,12 +52,13 @@ public sealed class VideoFlowControl
         _lastAdjustment = now ?? Now;
     }
 
-    /// <summary>收到过对端确认才启用；在此之前一切直接放行。</summary>
+    /// <summary>Active once the other end has acked a frame; until then everything is let through.</summary>
     public bool IsActive { get { lock (_gate) return _active; } }
     public int CurrentBitrate { get { lock (_gate) return _bitrate; } }
 
-    /// <summary>用户在设置里改了目标码率。不等到下一次调整才生效。
-    /// 不扔掉当前码率：它是从最近的拥塞证据带着走的，连接期间学到的东西留着。</summary>
+    /// <summary>The user changed the target bitrate in the settings; it applies without waiting for the next
+    /// adjustment. The current bitrate is kept: it carries the latest congestion evidence, so what the connection
+    /// has learnt stays.</summary>
     public void SetMaxBitrate(int value)
     {
         lock (_gate)
@@ -63,7 +66,7 @@ public sealed class VideoFlowControl
             // The ceiling is never allowed below MinBitrate.
             _maxBitrate = Math.Max(MinBitrate, value);
             if (_bitrate > _maxBitrate) _bitrate = _maxBitrate;
-            // 尚未启用时直接采用新上限
+            // Until active, the new ceiling is taken as it is.
             if (!_active) _bitrate = _maxBitrate;
         }
     }
@@ -81,8 +84,8 @@ public sealed class VideoFlowControl
     /// </summary>
     private double _lastCongestion = double.NegativeInfinity;
 
-    /// <summary>记录一帧真正发出去了。丢弃的帧绝不能记在这里
-    /// ——它永远不会被确认，会把基线拉出去写成"拥塞"。</summary>
+    /// <summary>Records a frame that was really sent. A dropped frame must never be recorded here:
+    /// it would never be acked, and would drag the baseline out into "congestion".</summary>
     public void DidSend(ulong pts, int bytes = 0, bool isKeyframe = false, double? now = null)
     {
         var t = now ?? Now;
@@ -95,7 +98,7 @@ public sealed class VideoFlowControl
         }
     }
 
-    /// <summary>收到端侧的确认。返回新的目标码率（调整了才有值）。</summary>
+    /// <summary>An ack from the receiving end. Returns the new target bitrate, or null when it did not change.</summary>
     public int? DidAck(ulong pts, double? now = null)
     {
         var arrivedAt = now ?? Now;
@@ -135,7 +138,8 @@ public sealed class VideoFlowControl
         }
     }
 
-    /// <summary>端已断：在飞帧超过最长允许时间仍无确认 → 清空飞行表、按拥塞处理，返回 true 让调用方触发重连。</summary>
+    /// <summary>The other end is gone when a frame in flight has gone unacked past <see cref="LostAfter"/>: the
+    /// in-flight list is cleared, congestion is noted, and true tells the caller to start over.</summary>
     public bool ResetIfStalled(double? now = null)
     {
         var elapsed = now ?? Now;
@@ -150,7 +154,8 @@ public sealed class VideoFlowControl
         }
     }
 
-    /// <summary>该不该发送这一帧。队首已经积压了预算以上的时长 → 这一帧是白送的，丢掉。</summary>
+    /// <summary>Whether to send this frame. When the head of the queue has waited past the budget, sending it would
+    /// be wasted, so it is dropped.</summary>
     public bool ShouldSendFrame(double? now = null)
     {
         var t = now ?? Now;
@@ -168,8 +173,8 @@ public sealed class VideoFlowControl
         }
     }
 
-    /// <summary>该帧发于最近一个关键帧之后 <see cref="KeyframeGrace"/> 秒内：关键帧体积大，排队久是正常的，
-    /// 不计为拥塞。</summary>
+    /// <summary>The frame was sent within <see cref="KeyframeGrace"/> seconds of the latest keyframe: keyframes are
+    /// large and a long wait behind one is normal, so it does not count as congestion.</summary>
     private bool AfterKeyframe(double sentAt) => sentAt >= _lastKeyframe && sentAt - _lastKeyframe < KeyframeGrace;
 
     private int DeliveryRate(double now)
@@ -182,7 +187,7 @@ public sealed class VideoFlowControl
 
     private void NoteCongestion(double now) { _lastCongestion = now; _congestedSinceAdjustment = true; }
 
-    /// <summary>每秒至多调整一次：期间有拥塞则下调，两秒无拥塞则上调 20%。</summary>
+    /// <summary>Adjusts at most once a second: down after congestion, up 20% after two seconds without any.</summary>
     private int? AdjustBitrate(double now)
     {
         // Returns early within a second of the last adjustment and leaves the congestion flag set
@@ -208,7 +213,7 @@ public sealed class VideoFlowControl
     }
 }
 
-/// <summary>端侧 VideoFeedback 的字节格式——一个 u64 的 PTS，大端。</summary>
+/// <summary>The byte form of a video ack: the frame's PTS as a big-endian u64.</summary>
 public static class VideoAck
 {
     public static byte[] Encode(ulong pts)

@@ -12,11 +12,12 @@ using System.Net.Sockets;
 namespace RemoteConnect.Core.Transport;
 
 /// <summary>
-/// 唤醒目标机（魔法包）。
+/// Wakes a computer with a magic packet.
 ///
-/// 发往受限广播地址，以及每块在用 IPv4 网卡所在子网的定向广播地址——装有多块网卡的机器需要逐卡广播。
-/// 端口 9 和 7 都常用，两个都试。
-/// 对端不一定开了 WOL，网络也可能不转发广播，因此这个方法做不到保证。它是打不通之后的退路，不是主路。
+/// Sent to the limited broadcast address and to the directed broadcast address of each active IPv4 interface's
+/// subnet, since a machine with several adapters has to broadcast on each. Ports 9 and 7 are both common, so both
+/// are tried. The target may not have wake-on-LAN enabled and the network may not pass broadcasts, so nothing here is
+/// certain: it is the fallback when a computer can't be reached, not the main path.
 /// </summary>
 public static class WakeOnLan
 {
@@ -51,7 +52,7 @@ public static class WakeOnLan
             for (int i = 0; i < 6; i++) packet[i] = 0xFF;
             for (int i = 0; i < 16; i++) data.CopyTo(packet, 6 + i * 6);
 
-            // UDP 没有回执，就重发几次；两个常用端口都发
+            // UDP has no receipt, so each packet is repeated, on both common ports.
             for (int n = 0; n < 3; n++)
                 foreach (var addr in targets.Distinct())
                     foreach (var port in new[] { 9, 7 })
@@ -76,10 +77,11 @@ public static class WakeOnLan
     }
 
     /// <summary>
-    /// 本机能被唤醒的网卡 MAC。取**有线/无线**网卡里的**物理**地址。
+    /// The MACs of this machine's adapters that can wake it: the <b>physical</b> addresses of <b>wired and wireless</b>
+    /// adapters.
     ///
-    /// 虚拟网卡是最大的噪声源：Hyper-V、VMware、虚拟化软件、VPN、蓝牙
-    /// 全都会创建带 MAC 的接口，但把魔法包发过去等于扔进黑洞。
+    /// Virtual adapters are the main noise: Hyper-V, VMware, other virtualisation software, VPNs and Bluetooth all
+    /// create interfaces with a MAC, but a magic packet sent to one goes nowhere.
     /// </summary>
     public static List<string> MacAddresses()
         => NetworkInterface.GetAllNetworkInterfaces()
@@ -89,7 +91,7 @@ public static class WakeOnLan
                          or NetworkInterfaceType.GigabitEthernet)
             .Where(n => !Virtual(n.Description) && !Virtual(n.Name))
             .Select(n => n.GetPhysicalAddress().GetAddressBytes())
-            .Where(b => b.Length == 6 && b.Any(x => x != 0) && (b[0] & 0x02) == 0)   // 排除全零和本地管理的 MAC
+            .Where(b => b.Length == 6 && b.Any(x => x != 0) && (b[0] & 0x02) == 0)   // no all-zero or locally administered MACs
             .Select(b => string.Join(":", b.Select(x => x.ToString("X2"))))
             .Distinct()
             .Take(8)
