@@ -52,7 +52,7 @@ public sealed class DeviceIdentity
         DeviceName = DeviceName,
         AgreementKey = AgreementKey.PublicKey,
         SigningKey = SigningKey.PublicKey,
-        Platform = "windows",
+        Platform = ProtocolInfo.Platform,
     };
 
     /// Restores the host identity, generating and persisting one on first run.

@@ -402,7 +402,7 @@ public sealed class HostSession
     {
         // Only version 1 is accepted, and the check comes before the duplicate check, so even a
         // repeated hello with another version closes the connection.
-        if (hello.ProtocolVersion != 1)
+        if (hello.ProtocolVersion != ProtocolInfo.ProtocolVersion)
             throw new HandshakeException($"protocol version {hello.ProtocolVersion} not supported");
         // Repeated hellos are ignored, so the peer's identity cannot change mid-connection.
         if (_peerHello is not null) return;
@@ -450,7 +450,7 @@ public sealed class HostSession
             SigningKey = _identity.SigningKey.PublicKey,
             Salt = _pendingSalt,
             PasswordEnabled = _passwordVerifier is not null,
-            Platform = "windows",
+            Platform = ProtocolInfo.Platform,
         });
         StateChanged?.Invoke(new HostSessionEvent(HostSessionState.AwaitingApproval, hello.DeviceName));
 
@@ -516,9 +516,9 @@ public sealed class HostSession
         // Both sides derive the same shared secret from the key-agreement keys; the transcript
         // puts the host's public key before the peer's, and the proof is checked against that
         // order.
-        var agreementKey = _identity.AgreementKey.SharedSecret(hello.AgreementKey);
+        var sharedSecret = _identity.AgreementKey.SharedSecret(hello.AgreementKey);
         var transcript = _identity.AgreementKey.PublicKey.Concat(hello.AgreementKey).ToArray();
-        if (!Pairing.Verify(message.Proof, agreementKey, salt, verifier, transcript))
+        if (!Pairing.Verify(message.Proof, sharedSecret, salt, verifier, transcript))
         {
             // With the limit at 5, wrong passwords one to four each get a "wrong password" result
             // and the connection stays open for another proof; the fifth is refused and closed, or

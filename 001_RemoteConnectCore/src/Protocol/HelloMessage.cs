@@ -14,7 +14,7 @@ public sealed class HelloMessage
     /// start empty.
     /// </summary>
     [JsonPropertyName("protocolVersion")]
-    public int ProtocolVersion { get; set; } = 1;
+    public int ProtocolVersion { get; set; } = ProtocolInfo.ProtocolVersion;
 
     [JsonPropertyName("deviceID")]
     public string DeviceId { get; set; } = "";

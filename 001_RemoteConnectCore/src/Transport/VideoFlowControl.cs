@@ -142,14 +142,14 @@ public sealed class VideoFlowControl
     /// in-flight list is cleared, congestion is noted, and true tells the caller to start over.</summary>
     public bool ResetIfStalled(double? now = null)
     {
-        var elapsed = now ?? Now;
+        var t = now ?? Now;
         lock (_gate)
         {
             // A stall means the oldest unacked frame is more than 2 seconds old; the check does
             // nothing before the first ack.
-            if (!_active || _inFlight.Count == 0 || elapsed - _inFlight[0].sentAt <= LostAfter) return false;
+            if (!_active || _inFlight.Count == 0 || t - _inFlight[0].sentAt <= LostAfter) return false;
             _inFlight.Clear();
-            NoteCongestion(elapsed);
+            NoteCongestion(t);
             return true;
         }
     }
