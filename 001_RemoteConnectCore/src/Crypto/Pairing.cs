@@ -4,11 +4,6 @@
  */
 using System.Security.Cryptography;
 using System.Text;
-using RemoteConnect.Core.Protocol;
-using Org.BouncyCastle.Crypto.Agreement;
-using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Crypto.Signers;
-using Org.BouncyCastle.Security;
 
 namespace RemoteConnect.Core.Crypto;
 

@@ -11,7 +11,6 @@ using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text;
 using RemoteConnect.Core.Protocol;
-using Org.BouncyCastle.Crypto.Modes;
 using Org.BouncyCastle.Crypto.Parameters;
 using ChaCha20Poly1305 = Org.BouncyCastle.Crypto.Modes.ChaCha20Poly1305;
 

@@ -5,7 +5,6 @@
  * change. Apply then handles the event's own key. Clear empties the set without producing any
  * steps.
  */
-using RemoteConnect.Core.Input;
 using RemoteConnect.Core.Protocol;
 
 namespace RemoteConnect.Core.Input;

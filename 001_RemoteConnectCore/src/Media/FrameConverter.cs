@@ -6,8 +6,6 @@
  * pins both buffers and passes the luma and chroma planes to the pointer overload. That overload
  * does the fixed-point conversion row by row in parallel.
  */
-using System.Buffers.Binary;
-
 namespace RemoteConnect.Core.Media;
 
 /// <summary>

@@ -1,8 +1,6 @@
 /*
  * Chooses the BT.601 or BT.709 matrix for YUV colour conversion.
  */
-using System.Buffers.Binary;
-
 namespace RemoteConnect.Core.Media;
 
 public enum YuvMatrix { Bt601, Bt709 }

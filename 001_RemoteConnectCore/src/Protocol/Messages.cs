@@ -2,8 +2,6 @@
  * Shared wire identifiers: frame type codes, pointer buttons, modifier flags and fixed protocol
  * constants.
  */
-using System.Text.Json.Serialization;
-
 namespace RemoteConnect.Core.Protocol;
 
 /// <summary>

@@ -7,7 +7,6 @@
  * session exists and after closing starts. Fail and Close both set _closing, and the connection's
  * Closed event stops the ping timer and reports OnClosed.
  */
-using System.Net.Sockets;
 using RemoteConnect.Core.Crypto;
 using RemoteConnect.Core.Protocol;
 using RemoteConnect.Core.Transport;
