@@ -35,7 +35,7 @@ internal static class AgentMain
 
             using var pipe = new MessagePipe(rawPipe);
             using var injector = new InputInjector();
-            injector.CopiedText += text => pipe.Send(107, Encoding.UTF8.GetBytes(text));
+            injector.CopiedText += text => pipe.Send(MessageTypes.CopiedText, Encoding.UTF8.GetBytes(text));
             // The last callback points the injector at whichever monitor the pipeline selects, so
             // input follows the captured screen.
             using var pipeline = new StreamPipeline(

@@ -92,7 +92,7 @@ internal sealed class AgentManager : IDisposable
         {
             if (_pipe == null) return [];
             // Sent under the lock so the null check and the send see the same pipe.
-            _pipe.Send(8, []);
+            _pipe.Send(MessageTypes.ClipboardFilesRequest, []);
         }
 
         // If the agent doesn't reply within five seconds, the caller gets an empty list.
@@ -147,7 +147,7 @@ internal sealed class AgentManager : IDisposable
             // Refuses when the connected agent belongs to a different session than the one asked
             // for, so only an agent in that session gets the lock request.
             if (_pipe == null || _session != session) return false;
-            _pipe.Send(7, []);
+            _pipe.Send(MessageTypes.Lock, []);
             return true;
         }
     }
@@ -287,32 +287,32 @@ internal sealed class AgentManager : IDisposable
         {
             switch (type)
             {
-                case 102:
+                case MessageTypes.Displays:
                     var displays = MessagePipe.ReadJson<List<DisplayInfo>>(payload);
                     // The list is swapped under the lock, then the ready event releases any
                     // WaitForDisplays callers.
                     lock (_gate) _displays = displays;
                     _displaysReady.Set();
                     break;
-                case 103:
+                case MessageTypes.VideoConfig:
                     // Video goes to the sink set by AgentMedia.Start. With no stream active, the
                     // message is dropped.
                     Media.Sink?.Config(ControlCoding.Decode<VideoConfigMessage>(payload));
                     break;
-                case 104:
+                case MessageTypes.VideoPacket:
                     Media.Sink?.Packet(VideoPacket.Decode(payload));
                     break;
-                case 107:
+                case MessageTypes.CopiedText:
                     Media.RaiseCopiedText(Encoding.UTF8.GetString(payload));
                     break;
-                case 106:
+                case MessageTypes.ClipboardFiles:
                     // Takes the pending request out so that only one reply completes it. A reply
                     // with no request pending is discarded.
                     Interlocked.Exchange(ref _copiedFiles, null)?.TrySetResult(
                         MessagePipe.ReadJson<List<string>>(payload));
                     break;
 
-                case 105:
+                case MessageTypes.Status:
                     Status = MessagePipe.ReadJson<AgentStatus>(payload);
                     StatusChanged?.Invoke();
                     break;
@@ -494,13 +494,13 @@ internal sealed class AgentMedia(AgentManager manager, ConsoleLockMonitor locks)
         Sink = sink;
         _streaming = new AgentStart(displayId, settings.MaxFrameRate, settings.Bitrate,
             settings.MaxLongEdge, settings.HideCursor);
-        manager.SendJson(1, _streaming);
+        manager.SendJson(MessageTypes.Start, _streaming);
     }
 
     /// <summary>Re-ask for the streaming session, e.g. after an agent restart.</summary>
     public void ResumeIfStreaming()
     {
-        if (_streaming is { } start) manager.SendJson(1, start);
+        if (_streaming is { } start) manager.SendJson(MessageTypes.Start, start);
     }
 
     public void Stop()
@@ -508,10 +508,10 @@ internal sealed class AgentMedia(AgentManager manager, ConsoleLockMonitor locks)
         // Cleared first, so an agent restart after Stop doesn't start streaming again.
         _streaming = null;
         Sink = null;
-        manager.Send(2, []);
+        manager.Send(MessageTypes.Stop, []);
     }
 
-    public void RequestKeyframe() => manager.Send(3, []);
+    public void RequestKeyframe() => manager.Send(MessageTypes.RequestKeyframe, []);
 
     /// <summary>
     /// Builds a plain-text report: a header, lock state, displays, streaming state, log tails, each
@@ -608,13 +608,13 @@ internal sealed class AgentMedia(AgentManager manager, ConsoleLockMonitor locks)
     /// <summary>
     /// Passes the viewer's acknowledgement of the frame with this timestamp on to the agent.
     /// </summary>
-    public void VideoAcked(ulong pts) => manager.Send(6, RemoteConnect.Core.Transport.VideoAck.Encode(pts));
+    public void VideoAcked(ulong pts) => manager.Send(MessageTypes.VideoAck, RemoteConnect.Core.Transport.VideoAck.Encode(pts));
 
     public void ApplyInput(IReadOnlyList<InputEvent> events)
-        => manager.Send(4, InputEventCodec.Encode(events));
+        => manager.Send(MessageTypes.InputEvent, InputEventCodec.Encode(events));
 
     public void SetClipboard(string text)
-        => manager.Send(5, Encoding.UTF8.GetBytes(text));
+        => manager.Send(MessageTypes.ClipboardText, Encoding.UTF8.GetBytes(text));
 
     public event Action<string>? ClipboardChanged;
 

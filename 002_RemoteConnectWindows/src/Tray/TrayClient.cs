@@ -73,7 +73,7 @@ internal sealed class TrayClient : IDisposable
             pipe.Closed += () => closed.TrySetResult();
             _pipe = pipe;
             pipe.Start();
-            pipe.SendJson(1, new TrayHello(Process.GetCurrentProcess().SessionId));
+            pipe.SendJson(MessagePipe.TrayMessages.Hello, new TrayHello(Process.GetCurrentProcess().SessionId));
 
             // The loop stays here for the life of this connection. All traffic arrives through
             // OnMessage until Closed fires.
@@ -94,16 +94,16 @@ internal sealed class TrayClient : IDisposable
         {
             switch (type)
             {
-                case 101:
+                case MessagePipe.TrayMessages.Status:
                     StatusChanged?.Invoke(MessagePipe.ReadJson<ServiceStatus>(payload));
                     break;
-                case 102:
+                case MessagePipe.TrayMessages.Approval:
                     ApprovalRequested?.Invoke(MessagePipe.ReadJson<TrayApprovalRequest>(payload));
                     break;
-                case 103:
+                case MessagePipe.TrayMessages.ApprovalDismissed:
                     ApprovalDismissed?.Invoke(MessagePipe.ReadJson<string>(payload));
                     break;
-                case 104:
+                case MessagePipe.TrayMessages.LockRequest:
                     // Type 104 locks this user's workstation. On failure, the Win32 error code is
                     // logged.
                     if (Native.LockWorkStation()) Log.Info("locking the workstation");
@@ -122,15 +122,15 @@ internal sealed class TrayClient : IDisposable
     /// install and 7 for rename.
     /// </summary>
     public void Answer(string token, bool approve, bool alwaysAllow) =>
-        _pipe?.SendJson(2, new TrayApprovalResponse(token, approve, alwaysAllow));
+        _pipe?.SendJson(MessagePipe.TrayMessages.ApprovalResponse, new TrayApprovalResponse(token, approve, alwaysAllow));
 
-    public void Disconnect() => _pipe?.Send(3, Array.Empty<byte>());
+    public void Disconnect() => _pipe?.Send(MessagePipe.TrayMessages.DisconnectRequest, Array.Empty<byte>());
 
-    public void SetName(string name) => _pipe?.SendJson(7, name);
+    public void SetName(string name) => _pipe?.SendJson(MessagePipe.TrayMessages.RenameHost, name);
 
-    public void CheckForUpdates() => _pipe?.Send(5, Array.Empty<byte>());
+    public void CheckForUpdates() => _pipe?.Send(MessagePipe.TrayMessages.CheckForUpdate, Array.Empty<byte>());
 
-    public void InstallUpdate() => _pipe?.Send(6, Array.Empty<byte>());
+    public void InstallUpdate() => _pipe?.Send(MessagePipe.TrayMessages.InstallUpdate, Array.Empty<byte>());
 
     /// <summary>
     /// Sends a reload request over the tray pipe.
@@ -143,7 +143,7 @@ internal sealed class TrayClient : IDisposable
             pipe.Connect(2000);
             var m = new MessagePipe(pipe);
             m.Start();
-            m.Send(4, Array.Empty<byte>());
+            m.Send(MessagePipe.TrayMessages.ReloadConfiguration, Array.Empty<byte>());
             Thread.Sleep(300);
             m.Close();
         }
