@@ -36,7 +36,7 @@ internal static class ConsoleUser
         // WTSGetActiveConsoleSessionId returns uint.MaxValue when no session is attached to the
         // console.
         if (session == uint.MaxValue || !Native.WTSQueryUserToken(session, out var handle))
-            throw new FileStoreException("noUser", "no one is signed in at the screen", null);
+            throw new FileStoreException(FileTransferError.NoUser, "no one is signed in at the screen", null);
         return new(handle);
     }
 
@@ -104,7 +104,7 @@ internal sealed class UserDownloadsStore : IFileStore
                 // A size above long.MaxValue is compared as long.MaxValue, so the cast cannot turn
                 // negative.
                 if (drive.AvailableFreeSpace < (long)Math.Min(size, long.MaxValue))
-                    throw new FileStoreException("diskFull");
+                    throw new FileStoreException(FileTransferError.DiskFull);
 
                 // A dot-prefixed random name in the target folder. PartFile receives both this
                 // temporary path and the final name.

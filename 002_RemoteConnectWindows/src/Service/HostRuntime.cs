@@ -26,7 +26,7 @@ internal sealed class HostRuntime : IDisposable
     private readonly object _gate = new();
 
     // Limits wrong password attempts; counts are per service process.
-    private readonly PasswordAttemptLimiter _passwordLimiter = new(5, 10);
+    private readonly PasswordAttemptLimiter _passwordLimiter = new(HostSession.MaxPasswordAttempts, 10);
     /// <summary>
     /// The last tray launch time per session ID, kept so a session gets a minute before another
     /// launch is tried there. It is written only by EnsureTrayRunning.
@@ -63,12 +63,11 @@ internal sealed class HostRuntime : IDisposable
         Directory.CreateDirectory(AppPaths.DataDir);
         // Keys and device ID come from the data directory. A saved computer name, if present,
         // replaces the name while keeping both keys.
-        var rawId = DeviceIdentity.LoadOrCreate(AppPaths.DataDir, Environment.MachineName, DpapiProtector.Instance);
-        _identity = rawId;
+        _identity = DeviceIdentity.LoadOrCreate(AppPaths.DataDir, Environment.MachineName, DpapiProtector.Instance);
         var saved = ComputerName.Load();
         if (saved != null)
         {
-            _identity = new DeviceIdentity(rawId.AgreementKey, rawId.SigningKey, saved);
+            _identity = new DeviceIdentity(_identity.AgreementKey, _identity.SigningKey, saved);
         }
 
         // The trust and password stores must exist before any connection arrives, because Accept
@@ -199,7 +198,7 @@ internal sealed class HostRuntime : IDisposable
         {
         }
 
-        return "203.0.113.10:9876";
+        return Core.Viewer.RelayServer.DefaultEndpoint;
     }
 
     private void ReloadStores()

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Runtime.InteropServices;
+using RemoteConnect.Core.Protocol;
 using RemoteConnect.Windows.Infrastructure;
 
 namespace RemoteConnect.Windows.Service;
@@ -91,7 +92,7 @@ internal sealed class LanAdvertiser : IDisposable
     private void Register(string address)
     {
         string host = Dns.GetHostName() + ".local";
-        string name = Escape(_name) + "._remoteconnect._tcp.local";
+        string name = Escape(_name) + "." + ProtocolInfo.BonjourType + ".local";
 
         // dnsapi points at the addresses rather than carrying them, so they have to outlive the
         // call — and the whole of the registration, until the callback or a withdrawal.
@@ -100,7 +101,7 @@ internal sealed class LanAdvertiser : IDisposable
 
         _instance = DnsServiceConstructInstance(name, host, _address, IntPtr.Zero, (ushort)_port,
             0, 0, 2,
-            new[] { "deviceID", "platform" }, new[] { _deviceId, "windows" });
+            new[] { "deviceID", "platform" }, new[] { _deviceId, ProtocolInfo.Platform });
         if (_instance == IntPtr.Zero) throw new InvalidOperationException("could not describe the service");
 
         _request = Marshal.AllocHGlobal(Marshal.SizeOf<RegisterRequest>());

@@ -13,7 +13,7 @@ internal sealed class RemoteConnectService : ServiceBase
 
     public RemoteConnectService()
     {
-        ServiceName = "RemoteConnect";
+        ServiceName = Installer.ServiceName;
         CanStop = true;
         CanShutdown = true;
         CanHandleSessionChangeEvent = true;

@@ -243,7 +243,7 @@ internal sealed class TrayBridge : IDisposable
             }
 
             Log.Info($"message box in session {session} answered {response}");
-            bool answered = response is 6 or 7; // IDYES or IDNO
+            bool answered = response is Native.IDYES or 7; // or IDNO
             if (answered && _pendingApproval?.Token == request.Token)
                 ApprovalAnswered?.Invoke(new TrayApprovalResponse(request.Token,
                     Approve: response == Native.IDYES, AlwaysAllow: false));

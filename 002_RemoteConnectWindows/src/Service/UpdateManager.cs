@@ -81,7 +81,7 @@ internal sealed class UpdateManager : IDisposable
         // The feed bytes go to UpdateManifest.Verify together with the signature and the embedded
         // key. An exception from either fetch or from Verify ends the calling check or install in
         // Failed.
-        return UpdateManifest.Verify(feed, signature, "59W9nNsL42WZ+YsqahqzIExdQISgJPsOV/nn5lVOpmQ=");
+        return UpdateManifest.Verify(feed, signature, UpdateManifest.ReleasePublicKey);
     }
 
     public static string ReopenMarker => Path.Combine(AppPaths.DataDir, "reopen-window");
@@ -98,17 +98,16 @@ internal sealed class UpdateManager : IDisposable
             Set(State.Downloading);
             // the check and the install are different requests; the file is only good for
             // the release that was on offer when that one was checked
-            var expected = ForThisPC(await FetchManifestAsync(_http));
+            var release = ForThisPC(await FetchManifestAsync(_http));
             // If the fresh manifest no longer offers a newer release, the offer is withdrawn and
             // nothing is downloaded.
-            if (expected is null || !UpdateManifest.IsNewer(expected.Version, AppPaths.Version))
+            if (release is null || !UpdateManifest.IsNewer(release.Version, AppPaths.Version))
             {
                 Available = null;
                 Set(State.UpToDate);
                 return;
             }
-            Available = expected;
-            var release = expected;
+            Available = release;
 
             var bytes = await _http.GetByteArrayAsync(release.Url);
             // ToHexString yields upper-case hex, so the comparison ignores case and accepts a
