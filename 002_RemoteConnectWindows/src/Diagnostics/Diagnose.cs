@@ -58,12 +58,12 @@ internal static class Diagnose
         if (headless)
         {
             AttachConsole(-1);
-            var (path, text) = Collect(outDir, softwareOnly);
-            Console.WriteLine(text);
+            var (path, result) = Collect(outDir, softwareOnly);
+            Console.WriteLine(result);
             Console.WriteLine("Report: " + path);
             // EncoderOk is set only by a successful TryEncode, so with --software-only the exit
             // code depends on the software encoder alone.
-            return text.EncoderOk ? 0 : 1;
+            return result.EncoderOk ? 0 : 1;
         }
 
         return UiApp.Run(desktop =>
@@ -147,7 +147,7 @@ internal static class Diagnose
         var work = Directory.CreateTempSubdirectory("remoteconnect-diag-");
 
         report.Section("Environment");
-        report.Line($"{"DuoRemotes"} {AppPaths.Version} ({AppPaths.CurrentExe})");
+        report.Line($"{Strings.AppName} {AppPaths.Version} ({AppPaths.CurrentExe})");
         report.Line($"OS: {System.Runtime.InteropServices.RuntimeInformation.OSDescription} ({Environment.OSVersion.Version}) {System.Runtime.InteropServices.RuntimeInformation.OSArchitecture}");
         report.Line($"Machine: {Environment.MachineName}, user: {Environment.UserDomainName}\\{Environment.UserName}, administrator: {Elevation.IsAdministrator}");
         // Comparing the process session with the active console session shows whether this run is
@@ -159,7 +159,7 @@ internal static class Diagnose
         report.Check("service", () =>
         {
             // Throws if no service by this name is installed, and Check records that as a failure.
-            using var controller = new ServiceController("RemoteConnect");
+            using var controller = new ServiceController(Installer.ServiceName);
             return controller.Status.ToString();
         });
         // A missing value reads as null and is reported as "not set" with its consequence, rather
@@ -170,7 +170,7 @@ internal static class Diagnose
         report.Section("Network");
         // The relay is expected as host:port. A missing or non-numeric port throws inside the
         // probe below and is recorded as a failure.
-        var relay = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\RemoteConnect", "RelayServer", null) as string ?? "203.0.113.10:9876";
+        var relay = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\RemoteConnect", "RelayServer", null) as string ?? Core.Viewer.RelayServer.DefaultEndpoint;
         report.Check("relay " + relay, () =>
         {
             var parts = relay.Split(':');
@@ -379,7 +379,7 @@ internal static class Diagnose
         Directory.CreateDirectory(logs);
         // The app log folder and the per-user log folder are both tried; a folder that does not
         // exist is skipped.
-        foreach (var directory in new[] { AppPaths.LogDir, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RemoteConnect", "logs") }
+        foreach (var directory in new[] { AppPaths.LogDir, Log.UserLogDir }
                      .Where(Directory.Exists))
         {
             // The "*.log*" pattern also picks up rolled files whose names extend past the .log

@@ -24,7 +24,7 @@ internal static class KeyTranslator
     /// </summary>
     public static ProtocolModifiers Modifiers(KeyModifiers keys, bool macHost)
     {
-        var m = (ProtocolModifiers)0;
+        var m = ProtocolModifiers.None;
         if (keys.HasFlag(KeyModifiers.Shift)) m |= ProtocolModifiers.Shift;
         if (keys.HasFlag(KeyModifiers.Alt)) m |= ProtocolModifiers.Option;
         // This swap must stay mirrored with the Meta line below and with the side-specific arms in

@@ -10,6 +10,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Runtime.InteropServices;
+using RemoteConnect.Core.Protocol;
 using ViewerLog = RemoteConnect.Windows.Infrastructure.Log;
 
 namespace RemoteConnect.Windows.Viewer;
@@ -54,7 +55,7 @@ internal sealed class NearbyBrowser : IDisposable {
             _browseRequest = Marshal.AllocHGlobal(Marshal.SizeOf<BrowseRequest>());
             Marshal.StructureToPtr(new BrowseRequest {
                 Version = 1,
-                QueryName = Marshal.StringToHGlobalUni("_remoteconnect._tcp.local"),
+                QueryName = Marshal.StringToHGlobalUni(ProtocolInfo.BonjourType + ".local"),
                 Callback = Marshal.GetFunctionPointerForDelegate(Browsed),
                 Context = GCHandle.ToIntPtr(_self),
             }, _browseRequest, false);
@@ -191,7 +192,7 @@ internal sealed class NearbyBrowser : IDisposable {
     // "Office iMac" inside "Office\032iMac._remoteconnect._tcp.local".
     private static string DisplayName(string instance) {
         // Only this exact service suffix is trimmed; other names are decoded whole.
-        var domain = "._remoteconnect._tcp.local";
+        var domain = "." + ProtocolInfo.BonjourType + ".local";
         var name = instance.EndsWith(domain, StringComparison.OrdinalIgnoreCase)
             ? instance[..^domain.Length] : instance;
         var text = new System.Text.StringBuilder();
