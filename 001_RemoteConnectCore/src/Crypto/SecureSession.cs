@@ -48,12 +48,11 @@ public sealed class SecureSession
     public SessionInitMessage SessionInit(Curve25519.SigningKey signingKey)
     {
         var ephemeral = _ephemeral.PublicKey;
-        var message = new SessionInitMessage
+        return new SessionInitMessage
         {
             EphemeralKey = ephemeral,
             Signature = signingKey.Sign([.. SignatureContext, .. ephemeral]),
         };
-        return message;
     }
 
     /// The static signing key is the authentication: it signs the ephemeral key,
