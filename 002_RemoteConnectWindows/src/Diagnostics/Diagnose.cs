@@ -10,7 +10,6 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using System.Text;
@@ -22,7 +21,6 @@ using RemoteConnect.Windows.Agent;
 using RemoteConnect.Windows.Infrastructure;
 using RemoteConnect.Windows.Interop;
 using RemoteConnect.Windows.Service;
-using RemoteConnect.Windows.Setup;
 using RemoteConnect.Windows.Ui;
 using RemoteConnect.Windows.Viewer;
 

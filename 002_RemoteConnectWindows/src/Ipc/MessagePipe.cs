@@ -6,7 +6,6 @@
  */
 using System.Buffers.Binary;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Threading.Channels;
 using RemoteConnect.Core.Protocol;
 

@@ -19,7 +19,6 @@ using RemoteConnect.Core.Protocol;
 using RemoteConnect.Windows.Infrastructure;
 using RemoteConnect.Windows.Interop;
 using RemoteConnect.Windows.Ipc;
-using RemoteConnect.Windows.Service;
 
 namespace RemoteConnect.Windows.Service;
 

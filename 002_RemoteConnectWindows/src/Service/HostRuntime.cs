@@ -7,7 +7,6 @@
  * session. A five-second heartbeat re-samples the lock state, pushes status to tray clients and
  * keeps tray helpers running. Fields shared across threads are guarded by _gate.
  */
-using RemoteConnect.Core;
 using RemoteConnect.Core.Crypto;
 using RemoteConnect.Core.Protocol;
 using RemoteConnect.Core.Host;

@@ -8,11 +8,9 @@
  * Changed.
  */
 using System.Security.Cryptography;
-using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 using RemoteConnect.Core.Update;
 using RemoteConnect.Windows.Infrastructure;
-using RemoteConnect.Windows.Setup;
 
 namespace RemoteConnect.Windows.Service;
 

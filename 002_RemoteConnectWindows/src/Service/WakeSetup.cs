@@ -9,7 +9,6 @@ using System.Diagnostics;
 using System.Text;
 using RemoteConnect.Windows.Infrastructure;
 using RemoteConnect.Windows.Interop;
-using RemoteConnect.Windows.Setup;
 
 namespace RemoteConnect.Windows.Service;
 

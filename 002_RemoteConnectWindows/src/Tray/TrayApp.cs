@@ -6,7 +6,6 @@
  * main window is created lazily on the first Open or Copy ID and reused after that, and the last
  * status is kept so that a late window can catch up.
  */
-using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;

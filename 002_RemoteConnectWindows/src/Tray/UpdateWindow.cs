@@ -9,7 +9,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using RemoteConnect.Windows.Infrastructure;
 using RemoteConnect.Windows.Ui;
 using static RemoteConnect.Windows.Ui.Kit;
 

@@ -7,16 +7,13 @@
  * and message screens, and start streaming. Video configs and packets feed a VideoDecoder whose
  * frames go to the RemoteScreen. Close tears all of it down once, guarded by _closed.
  */
-using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using RemoteConnect.Core.Crypto;
 using RemoteConnect.Core.Protocol;
 using RemoteConnect.Core.Transport;
 using RemoteConnect.Core.Viewer;

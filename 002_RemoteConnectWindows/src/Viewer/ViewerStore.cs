@@ -6,7 +6,6 @@
  * rewrites that whole file. Write failures are only logged, so memory and disk can differ until
  * the next successful save.
  */
-using System.Security.Cryptography;
 using System.Text.Json;
 using RemoteConnect.Core.Crypto;
 using RemoteConnect.Windows.Infrastructure;
