@@ -1,6 +1,6 @@
 /*
- * Defines the hook that seals and unseals stored identity key files, along with an implementation
- * that passes the bytes through as they are.
+ * The ISecretProtector that leaves stored key files unsealed, passing the bytes through as they
+ * are.
  */
 namespace RemoteConnect.Core.Crypto;
 
